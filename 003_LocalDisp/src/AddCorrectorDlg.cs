@@ -535,7 +535,7 @@ namespace LocalDisp
                 // bit, and only PRIZ shows the lock row.
                 switch ((CorrectorType)Enum.Parse(typeof(CorrectorType), CorrectorTypeComboBox.Text))
                 {
-                    case CorrectorType.Sevc741:
+                    case CorrectorType.SevcD:
                         label9.Visible = false;
                         IsUseLockCheckBox.Visible = false;
                         textBox1.Visible = false;
@@ -544,7 +544,7 @@ namespace LocalDisp
                         ComParityComboBox.Text = Parity.Even.ToString();
                         ComStopBitsComboBox.Text = StopBits.One.ToString();
                         break;
-                    case CorrectorType.Sevc260:
+                    case CorrectorType.EK260:
                         label9.Visible = false;
                         IsUseLockCheckBox.Visible = false;
                         textBox1.Visible = false;
@@ -582,7 +582,7 @@ namespace LocalDisp
                         ComParityComboBox.Text = Parity.None.ToString();
                         ComStopBitsComboBox.Text = StopBits.One.ToString();
                         break;
-                    case CorrectorType.Elcor:
+                    case CorrectorType.mElcor2:
                         label9.Visible = false;
                         IsUseLockCheckBox.Visible = false;
                         textBox1.Visible = false;

@@ -25,7 +25,7 @@ namespace LocalDisp
             thr.IsBackground = true;
             thr.SetApartmentState(ApartmentState.STA);
             thr.Start();
-
+            splash.Built.WaitOne(3000);
 
             Application.Run(new MainForm(thr));
 

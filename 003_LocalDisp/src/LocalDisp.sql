@@ -1,0 +1,50 @@
+CREATE TABLE Corrector (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Serial NVARCHAR(50),
+    Type NVARCHAR(20),
+    CorrectorId NVARCHAR(80),
+    PotrebitelName NVARCHAR(50),
+    PostavshikName NVARCHAR(50),
+    LastReadDate DATETIME,
+    LastT FLOAT,
+    LastP FLOAT,
+    LastVc_narast FLOAT,
+    LastVp_narast FLOAT,
+    LastQc FLOAT,
+    LastQp FLOAT,
+    ComName NVARCHAR(50),
+    ComBaundrate INT,
+    ComParity NVARCHAR(10),
+    ComDataBits INT,
+    ComStopBits NVARCHAR(20),
+    IsUseLock BIT,
+    Lock NVARCHAR(10)
+);
+CREATE TABLE ChasData (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    CorrectorId NVARCHAR(80),
+    Date DATETIME,
+    Vp FLOAT,
+    Vp_narast FLOAT,
+    Vc FLOAT,
+    Vc_narast FLOAT,
+    Q FLOAT,
+    P FLOAT,
+    T FLOAT,
+    Kkop FLOAT,
+    Avariya INT
+);
+CREATE TABLE SutData (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    CorrectorId NVARCHAR(80),
+    Date DATETIME,
+    Vp FLOAT,
+    Vp_narast FLOAT,
+    Vc FLOAT,
+    Vc_narast FLOAT,
+    Q FLOAT,
+    P FLOAT,
+    T FLOAT,
+    Kkop FLOAT,
+    Avariya INT
+);
