@@ -25,6 +25,7 @@ namespace PerpetuumSoft.Reporting
                 DataGridView grid = new DataGridView();
                 grid.Dock = DockStyle.Fill;
                 grid.ReadOnly = true;
+                grid.AllowUserToAddRows = false;
                 grid.DataSource = table;
                 TabPage page = new TabPage(table.TableName);
                 page.Controls.Add(grid);
