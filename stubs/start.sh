@@ -10,7 +10,7 @@ dotnet build -nologo -v q 003_LocalDisp/LocalDisp.csproj
 dotnet build -nologo -v q stubs/devices/StandInDevice.csproj
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 n=0
-for type in Corus SevcD; do
+for type in Corus SevcD EK260 mElcor2 PRIZ SPG741; do
   socat PTY,link=/dev/ttyUSB$n,raw,echo=0 "EXEC:mono stubs/devices/bin/Debug/net48/StandInDevice.exe $type /dev/ttyUSB$n" &
   echo "$type on /dev/ttyUSB$n"
   n=$((n + 1))

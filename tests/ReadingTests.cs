@@ -20,10 +20,10 @@ namespace LocalDisp.Tests
         public readonly string Port = Path.Combine(Path.GetTempPath(), "localdisp-tty-" + Guid.NewGuid().ToString("N"));
         readonly Process socat;
 
-        public StandIn(string type)
+        public StandIn(string type, string lockCode = "")
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StandInDevice.exe");
-            socat = Process.Start(new ProcessStartInfo("socat", "PTY,link=" + Port + ",raw,echo=0 \"EXEC:mono " + exe + " " + type + " " + Port + "\"") { UseShellExecute = false });
+            socat = Process.Start(new ProcessStartInfo("socat", "PTY,link=" + Port + ",raw,echo=0 \"EXEC:mono " + exe + " " + type + " " + Port + " " + lockCode + "\"") { UseShellExecute = false });
             for (int i = 0; i < 50 && !File.Exists(Port); i++)
                 Thread.Sleep(100);
         }
@@ -41,6 +41,12 @@ namespace LocalDisp.Tests
 
         public ReadingTests()
         {
+            NewDatabaseAndSettings();
+        }
+
+        /// <summary>A new database, and current values and archives read over a Select period.</summary>
+        internal static void NewDatabaseAndSettings()
+        {
             MainForm.OpenDatabase(Path.Combine(Path.GetTempPath(), "localdisp-" + Guid.NewGuid().ToString("N") + ".sdf"));
             Properties.Settings.Default.IsCurrentReading = true;
             Properties.Settings.Default.IsArhivReading = true;
@@ -48,9 +54,9 @@ namespace LocalDisp.Tests
         }
 
         /// <summary>Stores a corrector with the dialog's port defaults and loads it back.</summary>
-        internal static Corrector Stored(CorrectorType type, string port, int baudrate, int dataBits, Parity parity)
+        internal static Corrector Stored(CorrectorType type, string port, int baudrate, int dataBits, Parity parity, bool isUseLock = false, string lockCode = "")
         {
-            Assert.True(new Corrector { Type = type, ComName = port, ComBaundrate = baudrate, ComDataBits = dataBits, ComParity = parity }.SetInDatabase());
+            Assert.True(new Corrector { Type = type, ComName = port, ComBaundrate = baudrate, ComDataBits = dataBits, ComParity = parity, IsUseLock = isUseLock, Lock = lockCode }.SetInDatabase());
             return Corrector.FromDatabase().Single(c => c.ComName == port);
         }
 

@@ -85,12 +85,12 @@ namespace Velvarex
             Port.ReadBufferSize = 100000;
             Port.ReadTimeout = 500;
 
+            IndexingFrames();
+
             try
             {
                 Port.Open();
                 Port.DiscardInBuffer();
-
-                IndexingFrames();
 
                 Byte[] RecBuf = new Byte[261];
 

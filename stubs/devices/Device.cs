@@ -41,6 +41,10 @@ namespace StandInDevices
             {
                 case "Corus": device = new CorusDevice(); break;
                 case "SevcD": device = new SevcDDevice(); break;
+                case "EK260": device = new EK260Device(args.Length > 2 ? args[2] : "00000000"); break;
+                case "mElcor2": device = new mElcor2Device(); break;
+                case "PRIZ": device = new PRIZDevice(); break;
+                case "SPG741": device = new SPG741Device(); break;
                 default: throw new ArgumentException("no stand-in for " + args[0]);
             }
             device.Run();
