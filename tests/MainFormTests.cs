@@ -77,5 +77,24 @@ namespace LocalDisp.Tests
                 viewer.Close();
             }
         }
+
+        [Fact]
+        public void AddDialogSavesNewCorrectorWithItsTypesPortDefaults()
+        {
+            MainForm.OpenDatabase(Path.Combine(Path.GetTempPath(), "localdisp-" + Guid.NewGuid().ToString("N") + ".sdf"));
+            using (AddCorrectorDlg dlg = new AddCorrectorDlg(new Corrector()))
+            {
+                dlg.Show();
+                ComboBox type = dlg.Controls.OfType<ComboBox>().Single(c => c.Items.Contains("SPG741"));
+                Assert.Equal("PRIZ", type.Text);
+                type.Text = "mElcor2";
+                typeof(AddCorrectorDlg).GetMethod("button1_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(dlg, new object[] { null, EventArgs.Empty });
+
+                Assert.Equal(DialogResult.OK, dlg.DialogResult);
+            }
+            Corrector added = Corrector.FromDatabase().Single();
+            Assert.Equal(CorrectorType.mElcor2, added.Type);
+            Assert.Equal(new object[] { 2400, 8, System.IO.Ports.Parity.None }, new object[] { added.ComBaundrate, added.ComDataBits, added.ComParity });
+        }
     }
 }

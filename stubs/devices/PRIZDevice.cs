@@ -1,7 +1,9 @@
 /*
  * Stand-in PRIZ: it is never asked anything. It streams its 118 frames of 261 bytes (type 0 with
  * the clock and current values, 8..100 the hourly ring, 104..127 the daily ring) one after another,
- * then pauses for a second, over and over. Each frame: type, 256 data bytes, the serial (big-endian)
+ * then pauses for a second, over and over. Frames go out 20 ms apart, the pace of a line: sent at
+ * once they would fill the pty's input buffer, where the kernel can leave them stuck while the
+ * driver waits for a whole frame. Each frame: type, 256 data bytes, the serial (big-endian)
  * and a CRC over type and data (low, high).
  */
 using System;
@@ -21,11 +23,16 @@ namespace StandInDevices
             {
                 DateTime now = Now;
                 List<byte[]> hours = HourRing(now), days = DayRing(now);
-                Send(Frame(0, Current(now)));
+                List<List<byte>> frames = new List<List<byte>> { Frame(0, Current(now)) };
                 for (int type = 8; type <= 100; type++)
-                    Send(Frame(type, hours.Skip((type - 8) * 16).Take(16).SelectMany(r => r)));
+                    frames.Add(Frame(type, hours.Skip((type - 8) * 16).Take(16).SelectMany(r => r)));
                 for (int type = 104; type <= 127; type++)
-                    Send(Frame(type, days.Skip((type - 104) * 16).Take(16).SelectMany(r => r)));
+                    frames.Add(Frame(type, days.Skip((type - 104) * 16).Take(16).SelectMany(r => r)));
+                foreach (List<byte> frame in frames)
+                {
+                    Send(frame);
+                    Thread.Sleep(20);
+                }
                 Thread.Sleep(1000);
             }
         }
