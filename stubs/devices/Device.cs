@@ -143,7 +143,7 @@ namespace StandInDevices
         public const byte Ack = 0x06, Nak = 0x15;
 
         /// <summary>Frames of an archive transfer still to send, and the one sent last.</summary>
-        protected List<List<byte>> Pending = new List<List<byte>>();
+        List<List<byte>> pending = new List<List<byte>>();
         int sent;
 
         public override void Run()
@@ -164,7 +164,7 @@ namespace StandInDevices
                 if (!line.StartsWith("PASS", StringComparison.Ordinal))
                     continue;
                 Send(new byte[] { Ack });
-                Pending.Clear();
+                pending.Clear();
                 while (Request(ReadByte())) { }
                 line = ReadLine("\r\n");
             }
@@ -176,12 +176,12 @@ namespace StandInDevices
             switch (first)
             {
                 case Ack:
-                    if (sent + 1 < Pending.Count)
-                        Send(Pending[++sent]);
+                    if (sent + 1 < pending.Count)
+                        Send(pending[++sent]);
                     return true;
                 case Nak:
-                    if (sent < Pending.Count)
-                        Send(Pending[sent]);
+                    if (sent < pending.Count)
+                        Send(pending[sent]);
                     return true;
                 case 0x01:
                     return Command();
@@ -193,7 +193,7 @@ namespace StandInDevices
         /// <summary>Starts sending an archive: the first frame now, each next one on ACK.</summary>
         protected void SendFrames(List<List<byte>> frames)
         {
-            Pending = frames;
+            pending = frames;
             sent = 0;
             Send(frames[0]);
         }
