@@ -15,16 +15,9 @@ namespace LocalDisp.Tests
     /// </summary>
     public class MoreReadingTests
     {
-        static readonly DateTime Today = DateTime.Today;
-
         public MoreReadingTests()
         {
             NewDatabaseAndSettings();
-        }
-
-        static List<string> ReadLastTwoDays(Corrector corrector)
-        {
-            return Read(new CorrectorWorker(corrector, Today.AddDays(-2), Today.AddDays(-1)));
         }
 
         static void AssertArchives(int hourlyVp, int dailyVp)

@@ -37,7 +37,7 @@ namespace LocalDisp.Tests
 
     public class ReadingTests
     {
-        static readonly DateTime Today = DateTime.Today;
+        internal static readonly DateTime Today = DateTime.Today;
 
         public ReadingTests()
         {
@@ -85,6 +85,11 @@ namespace LocalDisp.Tests
             return statuses;
         }
 
+        internal static List<string> ReadLastTwoDays(Corrector corrector)
+        {
+            return Read(new CorrectorWorker(corrector, Today.AddDays(-2), Today.AddDays(-1)));
+        }
+
         internal static void AssertRead(Corrector before, string correctorId, Func<Corrector, bool> lastValues)
         {
             Corrector after = Corrector.FromDatabase(before.Id);
@@ -100,7 +105,7 @@ namespace LocalDisp.Tests
             using (StandIn device = new StandIn("Corus"))
             {
                 Corrector corrector = Stored(CorrectorType.Corus, device.Port, 9600, 8, Parity.None);
-                Read(new CorrectorWorker(corrector, Today.AddDays(-2), Today.AddDays(-1)));
+                ReadLastTwoDays(corrector);
 
                 AssertRead(corrector, "Corus_26041977", c => c.LastVp_narast > 50000 && c.LastVc_narast > 62500 && c.LastP > 1.2 && c.LastT >= 10 && c.LastQp == 16);
                 List<ChasData> hours = ChasData.FromDatabase().OrderBy(r => r.Date).ToList();
@@ -117,7 +122,7 @@ namespace LocalDisp.Tests
                 Assert.Equal(Today.AddDays(-2).AddHours(10), days.First().Date);
                 Assert.Equal(new[] { 384.0, 480 }, new[] { days[0].Vp, days[0].Vc });
 
-                Read(new CorrectorWorker(Corrector.FromDatabase(corrector.Id), Today.AddDays(-2), Today.AddDays(-1)));
+                ReadLastTwoDays(Corrector.FromDatabase(corrector.Id));
                 Assert.Equal(hours.Count, ChasData.FromDatabase().Count);
                 Assert.Equal(days.Count, SutData.FromDatabase().Count);
             }
@@ -129,7 +134,7 @@ namespace LocalDisp.Tests
             using (StandIn device = new StandIn("SevcD"))
             {
                 Corrector corrector = Stored(CorrectorType.SevcD, device.Port, 1200, 7, Parity.Even);
-                Read(new CorrectorWorker(corrector, Today.AddDays(-2), Today.AddDays(-1)));
+                ReadLastTwoDays(corrector);
 
                 AssertRead(corrector, "SevcD_2604197", c => c.LastVp_narast > 50000 && c.LastVc_narast > 62500 && c.LastP > 1.2 && c.LastT >= 10 && c.LastT < 30 && c.LastQc == 20);
                 List<ChasData> hours = ChasData.FromDatabase().OrderBy(r => r.Date).ToList();
@@ -149,7 +154,7 @@ namespace LocalDisp.Tests
         public void PortThatDoesNotExistEndsWithNothingStored()
         {
             Corrector corrector = Stored(CorrectorType.Corus, "/tmp/localdisp-no-such-port", 9600, 8, Parity.None);
-            List<string> statuses = Read(new CorrectorWorker(corrector, Today.AddDays(-2), Today.AddDays(-1)));
+            List<string> statuses = ReadLastTwoDays(corrector);
 
             Assert.Contains("Ошибка открытия сессии.", statuses);
             Assert.Equal("", Corrector.FromDatabase(corrector.Id).Serial);
