@@ -88,13 +88,30 @@ namespace LocalDisp.Tests
                 ComboBox type = dlg.Controls.OfType<ComboBox>().Single(c => c.Items.Contains("SPG741"));
                 Assert.Equal("PRIZ", type.Text);
                 type.Text = "mElcor2";
-                typeof(AddCorrectorDlg).GetMethod("button1_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(dlg, new object[] { null, EventArgs.Empty });
-
-                Assert.Equal(DialogResult.OK, dlg.DialogResult);
+                PressOk(dlg);
             }
             Corrector added = Corrector.FromDatabase().Single();
             Assert.Equal(CorrectorType.mElcor2, added.Type);
             Assert.Equal(new object[] { 2400, 8, System.IO.Ports.Parity.None }, new object[] { added.ComBaundrate, added.ComDataBits, added.ComParity });
+        }
+
+        [Fact]
+        public void EditDialogKeepsAStoredPortThatIsNotPresent()
+        {
+            MainForm.OpenDatabase(Path.Combine(Path.GetTempPath(), "localdisp-" + Guid.NewGuid().ToString("N") + ".sdf"));
+            Assert.True(new Corrector { Type = CorrectorType.Corus, ComName = "/dev/localdisp-absent" }.SetInDatabase());
+            using (AddCorrectorDlg dlg = new AddCorrectorDlg(Corrector.FromDatabase().Single()))
+            {
+                dlg.Show();
+                PressOk(dlg);
+            }
+            Assert.Equal("/dev/localdisp-absent", Corrector.FromDatabase().Single().ComName);
+        }
+
+        static void PressOk(AddCorrectorDlg dlg)
+        {
+            typeof(AddCorrectorDlg).GetMethod("button1_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(dlg, new object[] { null, EventArgs.Empty });
+            Assert.Equal(DialogResult.OK, dlg.DialogResult);
         }
     }
 }

@@ -162,6 +162,61 @@ namespace LocalDisp.Tests
         }
 
         [Fact]
+        public void MinicorSignOnAcceptsAnIdentLineEndedByCarriageReturn()
+        {
+            Properties.Settings.Default.IsArhivReading = false;
+            foreach (CorrectorType type in new[] { CorrectorType.Corus, CorrectorType.SevcD })
+                using (StandIn device = new StandIn(type.ToString(), "cr"))
+                {
+                    Corrector corrector = Stored(type, device.Port, 9600, 8, Parity.None);
+                    ReadLastTwoDays(corrector);
+                    Assert.StartsWith(type + "_", Corrector.FromDatabase(corrector.Id).CorrectorId);
+                }
+        }
+
+        [Fact]
+        public void MinicorSignOnThatGetsNoAnswerToPassRestoresThePortSettings()
+        {
+            foreach (CorrectorType type in new[] { CorrectorType.Corus, CorrectorType.SevcD })
+                using (StandIn device = new StandIn(type.ToString(), "nopass"))
+                {
+                    SerialPort port = new SerialPort(device.Port, 1200, Parity.Even, 7, StopBits.One);
+                    ICorrector driver = type == CorrectorType.Corus ? (ICorrector)new Corus(port) : new SevcD(port);
+                    Assert.False(driver.OpenSession());
+                    Assert.Equal(new object[] { 1200, 7, Parity.Even }, new object[] { port.BaudRate, port.DataBits, port.Parity });
+                }
+        }
+
+        [Fact]
+        public void CorusArchiveThatCannotBeReadWholeStoresNothingAndClosesThePort()
+        {
+            foreach (Tuple<string, string> mode in new[] { Tuple.Create("stall", "Ошибка. Считаны не все данные."), Tuple.Create("nocurrent", "Ошибка. Считаны не все данные."), Tuple.Create("blank", "Системная ошибка. Перезапустите программу.") })
+                using (StandIn device = new StandIn("Corus", mode.Item1))
+                {
+                    Corrector corrector = Stored(CorrectorType.Corus, device.Port, 9600, 8, Parity.None);
+                    CorrectorWorker worker = new CorrectorWorker(corrector, Today.AddDays(-2), Today.AddDays(-1));
+
+                    Assert.Contains(mode.Item2, Read(worker));
+                    Assert.Equal("", Corrector.FromDatabase(corrector.Id).Serial);
+                    Assert.Empty(ChasData.FromDatabase());
+                    Assert.False(((SerialPort)typeof(CorrectorWorker).GetField("ReadingPort", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(worker)).IsOpen, mode.Item1);
+                }
+        }
+
+        [Fact]
+        public void ReadWhoseDatabaseWriteFailsSaysSo()
+        {
+            Properties.Settings.Default.IsArhivReading = false;
+            using (StandIn device = new StandIn("Corus"))
+            {
+                Corrector corrector = Stored(CorrectorType.Corus, device.Port, 9600, 8, Parity.None);
+                string file = LocalDatabase.ConnectionString.Substring("Data Source=".Length);
+
+                Assert.Contains("Ошибка записи в базу данных.", Read(new CorrectorWorker(corrector, Today.AddDays(-2), Today.AddDays(-1)), () => File.Delete(file)));
+            }
+        }
+
+        [Fact]
         public void StopReadingEndsReadInProgress()
         {
             using (StandIn device = new StandIn("Corus"))

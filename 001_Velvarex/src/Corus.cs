@@ -106,6 +106,7 @@ namespace Velvarex
       }
       catch
       {
+        Port.NewLine = "\r";
         Port.Write("/");
         System.Threading.Thread.Sleep(30);
         Port.Write("?");
@@ -299,6 +300,10 @@ namespace Velvarex
         catch
         {
           Port.Close();
+          Port.BaudRate = OldPortBaundrate;
+          Port.DataBits = OldPortDataBits;
+          Port.Parity = OldPortParity;
+          Port.StopBits = OldPortStopbits;
           return false;
         }
       //СВЯЗЬ ОТКРЫТА. ВСЕ ГУТ
@@ -501,7 +506,13 @@ namespace Velvarex
       SystemStatus = "Чтение суточного архива";
       bool ArchiveSizeFlag = true;
       int ArchiveSize = 0;
+      Pulse = 0;
       GetChangableCurrentData();
+      if(Pulse == 0)
+      {
+        SystemStatus = "Ошибка чтения суточного архива";
+        return null;
+      }
       List<MainData> Result = new List<MainData>();
       List<byte> Command = new List<byte> { 0x01, 0xBE, 0x0D, 0x12, 0xF9, 0xFF, 0xFF, 0xFF };
       Command.AddRange(ConvertDate(DateTo));
@@ -554,6 +565,11 @@ namespace Velvarex
         }
       }
       while(Timeout < 5);
+      if(Timeout >= 5)
+      {
+        SystemStatus = "Ошибка чтения суточного архива";
+        return null;
+      }
       SystemStatus = "Суточный архив успешно считан";
       return DecodeSutFrame(RawData, Pulse);
     }
@@ -563,7 +579,13 @@ namespace Velvarex
       SystemStatus = "Чтение часового архива";
       bool ArchiveSizeFlag = true;
       int ArchiveSize = 0;
+      Pulse = 0;
       GetChangableCurrentData();
+      if(Pulse == 0)
+      {
+        SystemStatus = "Ошибка чтения часового архива";
+        return null;
+      }
       List<MainData> Result = new List<MainData>();
       List<byte> Command = new List<byte> { 0x01, 0xBE, 0x0D, 0x11, 0xF9, 0xFF, 0xFF, 0xFF };
       Command.AddRange(ConvertDate(DateTo));
@@ -616,6 +638,11 @@ namespace Velvarex
         }
       }
       while(Timeout < 5);
+      if(Timeout >= 5)
+      {
+        SystemStatus = "Ошибка чтения часового архива";
+        return null;
+      }
       SystemStatus = "Часовой архив успешно считан";
       return DecodeChasFrame(RawData, Pulse);
     }

@@ -491,7 +491,7 @@ namespace LocalDisp
             {
                 ComStopBitsComboBox.Items.Add(value3.ToString());
             }
-            // Lists only the ports present on this machine at the moment the dialog opens.
+            // Lists the ports present on this machine at the moment the dialog opens.
             ComNameComboBox.Items.AddRange(SerialPort.GetPortNames());
             if (CurrentCorrector.Id > 0)
             {
@@ -504,6 +504,9 @@ namespace LocalDisp
                 textBox1.Text = CurrentCorrector.Lock;
                 PotrebitelNameTextBox.Text = CurrentCorrector.PotrebitelName;
                 PostavshikNameTextBox.Text = CurrentCorrector.PostavshikName;
+                // A stored port that is not present now is listed too, so that it stays selected.
+                if (!ComNameComboBox.Items.Contains(CurrentCorrector.ComName))
+                    ComNameComboBox.Items.Add(CurrentCorrector.ComName);
                 ComNameComboBox.Text = CurrentCorrector.ComName;
                 ComBaundrateComboBox.Text = CurrentCorrector.ComBaundrate.ToString();
                 ComDataBitsComboBox.Text = CurrentCorrector.ComDataBits.ToString();

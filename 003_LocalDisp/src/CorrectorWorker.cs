@@ -216,8 +216,11 @@ namespace LocalDisp
                     }
                 }
 
-                if (Check == 1)
-                    SetDataInDB();
+                if (Check == 1 && !SetDataInDB())
+                {
+                    Status = "Ошибка записи в базу данных.";
+                    Thread.Sleep(3000);
+                }
             }
 
             Status = "Ожидание";
@@ -288,6 +291,16 @@ namespace LocalDisp
                     if (Properties.Settings.Default.IsArhivReading)
                         GetCorrectorSutAndChasData();
 
+                    // A driver returns null for an archive it could not read whole.
+                    if (CorrectorChasData == null || CorrectorSutData == null)
+                    {
+                        IsCorrectorReading = false;
+                        Status = "Ошибка. Считаны не все данные.";
+                        CurrentICorrector.CloseSession();
+                        Thread.Sleep(3000);
+                        return 0;
+                    }
+
                     CurrentICorrector.CloseSession();
                 }
                 else
@@ -305,6 +318,11 @@ namespace LocalDisp
             {
                 IsCorrectorReading = false;
                 Status = "Системная ошибка. Перезапустите программу.";
+                try
+                {
+                    CurrentICorrector.CloseSession();
+                }
+                catch { }
                 Thread.Sleep(3000);
                 return 0;
             }
@@ -376,9 +394,9 @@ namespace LocalDisp
                     Data.Vp = x.Vp;
                     Data.Vp_narast = x.Vp_narast;
 
-                    // The ratio is set only when Vc is nonzero, so Vc 120 and Vp 100 give 1.2.
-                    // When Vc is zero, Kkop keeps the default of a new ChasData.
-                    if (Data.Vc != 0)
+                    // The ratio is set only when Vp is nonzero, so Vc 120 and Vp 100 give 1.2.
+                    // When Vp is zero, Kkop keeps the default of a new ChasData.
+                    if (Data.Vp != 0)
                         Data.Kkop = Data.Vc / Data.Vp;
 
                     PushData.Add(Data);
@@ -417,7 +435,7 @@ namespace LocalDisp
                     Data.Vp = x.Vp;
                     Data.Vp_narast = x.Vp_narast;
 
-                    if (Data.Vc != 0)
+                    if (Data.Vp != 0)
                         Data.Kkop = Data.Vc / Data.Vp;
 
                     PushData.Add(Data);

@@ -129,6 +129,7 @@ namespace Velvarex
 			}
 			catch
 			{
+				Port.NewLine = "\r";
 				Port.Write("/");
 				Thread.Sleep(30);
 				Port.Write("?");
@@ -300,6 +301,10 @@ namespace Velvarex
 			catch
 			{
 				Port.Close();
+				Port.BaudRate = OldPortBaundrate;
+				Port.DataBits = OldPortDataBits;
+				Port.Parity = OldPortParity;
+				Port.StopBits = OldPortStopbits;
 				return false;
 			}
 
@@ -747,6 +752,7 @@ namespace Velvarex
 			}
 			catch
 			{
+				return null;
 			}
 			ResultList.Reverse();
 			return ResultList.ToArray();
@@ -845,7 +851,7 @@ namespace Velvarex
 						Thread.Sleep(100);
 						i++;
 					} while ((Port.BytesToRead < 245) && (i < 50));
-					if (i >= 50) break;
+					if (i >= 50) return null;
 
 					Port.Read(ReadData, 0, 245);
 
@@ -872,12 +878,13 @@ namespace Velvarex
 						}
 						else break;
 					}
-					if (Bad > 5) break;
+					if (Bad > 5) return null;
 					Port.Write(NakAck, 0, 1);
 				}
 			}
 			catch
 			{
+				return null;
 			}
 			NakAck[0] = 6;
 			Port.Write(NakAck, 0, 1);
@@ -940,7 +947,7 @@ namespace Velvarex
 
 		private List<MainData> FillChasData(JEVT[] Avaries, JCPR[] Rows, PVN P)
 		{
-			if (Rows == null) return null;
+			if (Rows == null || Avaries == null) return null;
 
 			List<MainData> ChasData = new List<MainData>();
 			MainData Iter = new MainData();

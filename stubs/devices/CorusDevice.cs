@@ -1,6 +1,8 @@
 /*
  * Stand-in Corus: requests and replies are framed 01 N data 03 crc (low, high); archives come in
- * numbered frames, the last one marked with 0x80, each next one sent on ACK.
+ * numbered frames, the last one marked with 0x80, each next one sent on ACK. Mode "stall" sends
+ * only the first frame of an archive; mode "nocurrent" leaves current data unanswered; mode
+ * "blank" leaves the first hourly record blank.
  */
 using System;
 using System.Collections.Generic;
@@ -67,12 +69,12 @@ namespace StandInDevices
                 Send(Frame(PackDate(now)));
             else if (command == 0xBF && data[0] == 0x50)
                 Send(Frame(Encoding.ASCII.GetBytes(Serial.PadRight(20, '\0') + Version.PadRight(8, '\0'))));
-            else if (command == 0xBF && data[0] == 0x01)
+            else if (command == 0xBF && data[0] == 0x01 && Mode != "nocurrent")
                 Send(Frame(BitConverter.GetBytes(1f).Concat(Volume(Vp(now))).Concat(Volume(Vc(now)))
                     .Concat(BitConverter.GetBytes((float)RateVp)).Concat(BitConverter.GetBytes((float)RateVc))
                     .Concat(BitConverter.GetBytes((float)T(now))).Concat(BitConverter.GetBytes((float)P(now)))));
             else if (command == 0xBE)
-                SendFrames(Archive(data[0] == 0x11, UnpackDate(data, 9), UnpackDate(data, 5)));
+                SendFrames(Archive(data[0] == 0x11, UnpackDate(data, 9), UnpackDate(data, 5)).Take(Mode == "stall" ? 1 : int.MaxValue).ToList());
             return true;
         }
 
@@ -91,6 +93,11 @@ namespace StandInDevices
                 double hours = hourly ? 1 : 24;
                 byte status = (byte)(hourly && IsAlarmP(date) ? 1 : 0);
                 List<byte> record = new List<byte>();
+                if (Mode == "blank" && hourly && records.Count == 0)
+                {
+                    records.AddRange(new byte[HourRecord]);
+                    continue;
+                }
                 if (hourly)
                 {
                     record.AddRange(new byte[] { 0, status });

@@ -4,10 +4,13 @@
  * the type named by its first argument. Every reply is computed from a small state: the clock (now),
  * a serial number, volumes that run on at fixed hourly rates, P and T that follow the hour of the
  * day, and archive records generated for whatever period is asked. It holds the pty (its second
- * argument) open itself, so that the line survives the driver closing and reopening the port.
+ * argument) open itself, so that the line survives the driver closing and reopening the port. A
+ * third argument is the EK260's lock code, or a mode: a fault of the line or the device to play,
+ * or clock=yyyy-MM-dd for a clock set to that day.
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -22,6 +25,8 @@ namespace StandInDevices
         /// <summary>Hourly volumes (m3): at working conditions and corrected.</summary>
         public const double RateVp = 16, RateVc = 20;
         static readonly DateTime Installed = new DateTime(2020, 1, 1);
+        protected static string Mode = "";
+        static TimeSpan ClockShift;
 
         readonly Stream input = Console.OpenStandardInput();
         readonly Stream output = Console.OpenStandardOutput();
@@ -36,6 +41,9 @@ namespace StandInDevices
                 try { hold = new FileStream(args[1], FileMode.Open, FileAccess.ReadWrite); }
                 catch (IOException) { if (i > 50) throw; Thread.Sleep(100); }
             }
+            Mode = args.Length > 2 ? args[2] : "";
+            if (Mode.StartsWith("clock=", StringComparison.Ordinal))
+                ClockShift = DateTime.Parse(Mode.Substring(6), CultureInfo.InvariantCulture) - DateTime.Today;
             Device device;
             switch (args[0])
             {
@@ -51,7 +59,7 @@ namespace StandInDevices
             GC.KeepAlive(hold);
         }
 
-        protected static DateTime Now { get { return DateTime.Now; } }
+        protected static DateTime Now { get { return DateTime.Now + ClockShift; } }
 
         protected static DateTime Hour(DateTime time)
         {
@@ -136,7 +144,8 @@ namespace StandInDevices
     /// The sign-on that Corus and SevcD share: silence while the driver wakes the line, an ident
     /// line with MINICOR at index 5 and the speed code 7 (9600 8N1) before it, the option line,
     /// then PASS, answered with ACK. A session then runs request by request until the driver
-    /// closes it or signs on again.
+    /// closes it or signs on again. Mode "cr" ends the ident line with a bare CR, as older
+    /// versions do; mode "nopass" never answers PASS.
     /// </summary>
     abstract class MinicorDevice : Device
     {
@@ -156,12 +165,12 @@ namespace StandInDevices
                     line = ReadLine("\r\n");
                     continue;
                 }
-                Send("/SID7MINICOR\r\n");
+                Send(Mode == "cr" ? "/SID7MINICOR\r" : "/SID7MINICOR\r\n");
                 line = ReadLine("\r\n");
                 if (line.EndsWith("?!\r\n", StringComparison.Ordinal))
                     continue;
                 line = ReadLine("\r\n");
-                if (!line.StartsWith("PASS", StringComparison.Ordinal))
+                if (!line.StartsWith("PASS", StringComparison.Ordinal) || Mode == "nopass")
                     continue;
                 Send(new byte[] { Ack });
                 pending.Clear();
