@@ -93,6 +93,16 @@ namespace LocalDisp.Tests
         }
 
         [Fact]
+        public void mElcor2ArchiveReplyCutOffHalfwayIsReadWholeOnRetry()
+        {
+            using (StandIn device = new StandIn("mElcor2", "partial"))
+            {
+                ReadLastTwoDays(Stored(CorrectorType.mElcor2, device.Port, 2400, 8, Parity.None));
+                AssertArchives(16, 384);
+            }
+        }
+
+        [Fact]
         public void PRIZReadStoresItsRingsAndAPortThatCannotOpenStoresNothing()
         {
             using (StandIn device = new StandIn("PRIZ"))
@@ -110,6 +120,18 @@ namespace LocalDisp.Tests
             Assert.Contains("Ошибка. Считаны не все данные.", ReadLastTwoDays(unopened));
             Assert.Equal("", Corrector.FromDatabase(unopened.Id).Serial);
             Assert.Equal(hours, ChasData.FromDatabase().Count);
+
+            using (StandIn stopped = new StandIn("PRIZ", "stop"))
+                Assert.Contains("Ошибка. Считаны не все данные.", ReadLastTwoDays(Stored(CorrectorType.PRIZ, stopped.Port, 300, 7, Parity.Even)));
+            Assert.Equal(hours, ChasData.FromDatabase().Count);
+        }
+
+        [Fact]
+        public void PRIZDailyRecordOfALeapDayIsKept()
+        {
+            using (StandIn device = new StandIn("PRIZ", "clock=2029-02-20"))
+                ReadLastTwoDays(Stored(CorrectorType.PRIZ, device.Port, 300, 7, Parity.Even));
+            Assert.Contains(SutData.FromDatabase(), d => d.Date == new DateTime(2028, 3, 1, 10, 0, 0));
         }
 
         [Fact]
@@ -120,9 +142,21 @@ namespace LocalDisp.Tests
                 Corrector corrector = Stored(CorrectorType.SPG741, device.Port, 1200, 7, Parity.Even);
                 ReadLastTwoDays(corrector);
 
-                AssertRead(corrector, "SPG741_26041977", c => c.LastVp_narast > 50000 && c.LastVc_narast > 62500 && Math.Abs(c.LastP - 1.2) < 0.3 && c.LastT >= 10 && c.LastQc == 20);
+                AssertRead(corrector, "SPG741_26041977", c => c.LastVp_narast > 50000 && c.LastVc_narast > c.LastVp_narast && Math.Abs(c.LastP - 1.2) < 0.3 && c.LastT >= 10 && c.LastQc == 20);
                 AssertArchives(16, 384);
                 Assert.Equal(Today.AddDays(-2), ChasData.FromDatabase().Min(r => r.Date));
+            }
+        }
+
+        [Fact]
+        public void SPG741PressureInKgfPerSquareMetreIsReadInBar()
+        {
+            Properties.Settings.Default.IsArhivReading = false;
+            using (StandIn device = new StandIn("SPG741", "kgf"))
+            {
+                Corrector corrector = Stored(CorrectorType.SPG741, device.Port, 1200, 7, Parity.Even);
+                ReadLastTwoDays(corrector);
+                AssertRead(corrector, "SPG741_26041977", c => Math.Abs(c.LastP - 1.2) < 0.3);
             }
         }
     }

@@ -532,7 +532,7 @@ namespace Velvarex
                 }
                 catch
                 {
-                    return List;
+                    continue;
                 }
             }
             return List;

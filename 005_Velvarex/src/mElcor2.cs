@@ -421,6 +421,7 @@ namespace Velvarex
             do
             {
                 ByteCommand.Clear();
+                DataFrame.Clear();
                 ByteCommand.AddRange(new byte[] { 0x2F, 0x3F, 0x30, 0x30, 0x30 });//"/?000"
                 switch (FType)
                 {
@@ -479,6 +480,7 @@ namespace Velvarex
                 { }
                 NumIter++;
             } while (NumIter < 10);
+            Port.ReadTimeout = 5000;
             if (NumIter < 10)
             {
                 List<Byte> WorkList = ReplaceSymbols(DataFrame);

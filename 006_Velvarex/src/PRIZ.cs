@@ -116,7 +116,14 @@ namespace Velvarex
                                     SetBytesInDictionary(RecBuf.ToList());
                                 }
                                 else
+                                {
+                                    Int32 BytesWaiting = Port.BytesToRead;
                                     Thread.Sleep(200);
+                                    if (Port.BytesToRead == BytesWaiting)
+                                        RetryCount++;
+                                    else
+                                        RetryCount = 0;
+                                }
                             }
                             catch
                             {
@@ -151,7 +158,10 @@ namespace Velvarex
                 FrameType = Frame[0];
 
                 if (FrameType == 0)
-                    DecodeCurrentDataBlock(Frame, ref CorrectorCD, ref CorrectorProp, ref CorrectorDatePrivate);
+                {
+                    if (!DecodeCurrentDataBlock(Frame, ref CorrectorCD, ref CorrectorProp, ref CorrectorDatePrivate))
+                        return false;
+                }
                 else if ((FrameType >= 8) & (FrameType <= 100))
                 {
                     TempData = DecodeChasBlock(Frame);
@@ -372,6 +382,8 @@ namespace Velvarex
                     Int32 Month = Convert.ToInt32(OneChas[1]);
                     Int32 Year = CorrectorDatePrivate.Year;
                     if (Month > CorrectorDatePrivate.Month)
+                        Year--;
+                    if (Data > DateTime.DaysInMonth(Year, Month))
                         Year--;
 
                     DateTime DT = new DateTime(Year, Month, Data, 10, 0, 0);

@@ -273,8 +273,8 @@ namespace Velvarex
 
             List<byte> C_CumVol = Answer5.ToList().GetRange(3, 4);
 
-            ReturningData.Vc_narast = ExactRawSummaryVolume + Convert_To_Double(Unaccounted_Hundreds);
-            ReturningData.Vp_narast = ExactSummaryVolume + Convert_To_Double(C_CumVol);
+            ReturningData.Vp_narast = ExactRawSummaryVolume + Convert_To_Double(Unaccounted_Hundreds);
+            ReturningData.Vc_narast = ExactSummaryVolume + Convert_To_Double(C_CumVol);
 
 
 
@@ -369,7 +369,7 @@ namespace Velvarex
                 }
                 CorrectorStatus = "Порт открыт.";
             }
-            catch (IOException)
+            catch
             {
                 CorrectorStatus = "Не удалось открыть порт.";
 
@@ -797,7 +797,7 @@ namespace Velvarex
                 case 0: return 0.01;
                 case 1: return 10;
                 case 2: return 0.98067;
-                default: return 9806.7;
+                default: return 0.000098067;
             }
         }
 

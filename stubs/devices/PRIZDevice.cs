@@ -4,7 +4,9 @@
  * then pauses for a second, over and over. Frames go out 20 ms apart, the pace of a line: sent at
  * once they would fill the pty's input buffer, where the kernel can leave them stuck while the
  * driver waits for a whole frame. Each frame: type, 256 data bytes, the serial (big-endian)
- * and a CRC over type and data (low, high).
+ * and a CRC over type and data (low, high). The daily ring keeps less than a year, so that no
+ * day and month in it stands for two dates. Mode "stop" sends part of one cycle, ending in half a
+ * frame, and then nothing more.
  */
 using System;
 using System.Collections.Generic;
@@ -15,7 +17,7 @@ namespace StandInDevices
 {
     class PRIZDevice : Device
     {
-        const int SerialNumber = 26041, RingDays = 62, OddHalf = 760, HourSlots = 93 * 16, DaySlots = 24 * 16;
+        const int SerialNumber = 26041, RingDays = 62, DayRingDays = 360, OddHalf = 760, HourSlots = 93 * 16, DaySlots = 24 * 16;
 
         public override void Run()
         {
@@ -28,6 +30,13 @@ namespace StandInDevices
                     frames.Add(Frame(type, hours.Skip((type - 8) * 16).Take(16).SelectMany(r => r)));
                 for (int type = 104; type <= 127; type++)
                     frames.Add(Frame(type, days.Skip((type - 104) * 16).Take(16).SelectMany(r => r)));
+                if (Mode == "stop")
+                {
+                    frames.Take(40).ToList().ForEach(Send);
+                    Send(frames[40].Take(100));
+                    for (;;)
+                        ReadByte();
+                }
                 foreach (List<byte> frame in frames)
                 {
                     Send(frame);
@@ -100,7 +109,7 @@ namespace StandInDevices
         static List<byte[]> DayRing(DateTime now)
         {
             List<byte[]> ring = new List<byte[]>();
-            for (DateTime day = now.Date.AddDays(-RingDays); day.AddDays(1).AddHours(10) <= now; day = day.AddDays(1))
+            for (DateTime day = now.Date.AddDays(-DayRingDays); day.AddDays(1).AddHours(10) <= now; day = day.AddDays(1))
             {
                 DateTime end = day.AddDays(1).AddHours(10);
                 ring.Add(new byte[] { (byte)day.Day, (byte)day.Month }.Concat(BigEndian((int)Math.Round(P(end) * 100))).Concat(BigEndian((int)Math.Round(T(end) * 10)))

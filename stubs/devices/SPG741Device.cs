@@ -2,7 +2,7 @@
  * Stand-in SPG741: requests 10 FF c0..c4 CS 16, replies 10 FF cmd data CS 16, CS being the
  * inverted sum of all bytes after the first. Numbers are 4-byte floats with the exponent moved into
  * the last byte. Archives are read one record a request; a record that does not exist yet is
- * answered with error code 3 (no data).
+ * answered with error code 3 (no data). Pressure is in kPa, or in kgf/m2 in mode "kgf".
  */
 using System;
 using System.Collections.Generic;
@@ -13,7 +13,9 @@ namespace StandInDevices
 {
     class SPG741Device : Device
     {
-        const int PressureInKPa = 0;
+        readonly int PressureUnit = Mode == "kgf" ? 3 : 0;
+        /// <summary>Pressure units in a bar: kPa, or kgf/m2.</summary>
+        readonly double PerBar = Mode == "kgf" ? 1 / 0.0000980665 : 100;
 
         static List<byte> Reply(int command, IEnumerable<byte> data)
         {
@@ -65,12 +67,12 @@ namespace StandInDevices
                 case 0x3F00: return Reply(command, new byte[] { 0x47, 0x29, 0 });
                 case 0x52F3: return Reply(command, new byte[] { (byte)(now.Year - 2000), (byte)now.Month, (byte)now.Day, (byte)now.Hour, (byte)now.Minute, (byte)now.Second });
                 case 0x4508: return Reply(command, Screen(52, Encoding.ASCII.GetBytes(Serial)));
-                case 0x4515: return Reply(command, Screen(44, new byte[] { PressureInKPa }));
-                case 0x5228: return Reply(command, F4(P(now) * 100).Concat(new byte[4]).Concat(F4(T(now))).Concat(F4(RateVp)).Concat(F4(RateVc)));
-                case 0x4584: return Reply(command, Screen(0, BitConverter.GetBytes((uint)Vc(now))));
-                case 0x52C0: return Reply(command, F4(Vc(now) - Math.Floor(Vc(now))));
-                case 0x4500: return Reply(command, Screen(0, BitConverter.GetBytes((uint)Vp(now))));
-                case 0x52BC: return Reply(command, F4(Vp(now) - Math.Floor(Vp(now))));
+                case 0x4515: return Reply(command, Screen(44, new byte[] { (byte)PressureUnit }));
+                case 0x5228: return Reply(command, F4(P(now) * PerBar).Concat(new byte[4]).Concat(F4(T(now))).Concat(F4(RateVp)).Concat(F4(RateVc)));
+                case 0x4584: return Reply(command, Screen(0, BitConverter.GetBytes((uint)Vp(now))));
+                case 0x52C0: return Reply(command, F4(Vp(now) - Math.Floor(Vp(now))));
+                case 0x4500: return Reply(command, Screen(0, BitConverter.GetBytes((uint)Vc(now))));
+                case 0x52BC: return Reply(command, F4(Vc(now) - Math.Floor(Vc(now))));
             }
             if (command == 0x48 || command == 0x59)
             {
@@ -81,7 +83,7 @@ namespace StandInDevices
                 {
                     double hours = hourly ? 1 : 24;
                     byte[] alarms = { 0, (byte)(hourly && IsAlarmP(end) ? 2 : 0), 0, 0 };
-                    return Reply(command, new byte[4].Concat(alarms).Concat(F4(P(end) * 100)).Concat(F4(T(end))).Concat(F4(RateVp * hours)).Concat(F4(RateVc * hours)).Concat(new byte[40]));
+                    return Reply(command, new byte[4].Concat(alarms).Concat(F4(P(end) * PerBar)).Concat(F4(T(end))).Concat(F4(RateVp * hours)).Concat(F4(RateVc * hours)).Concat(new byte[40]));
                 }
             }
             return Reply(0x21, new byte[] { 3 });

@@ -3,7 +3,8 @@
  * and the counters lines), each line tab-separated inside brackets with a CRC after them written
  * as four characters, one hex digit in the low half of each. Archive requests /?000 H|D 200000 with
  * a BCD date are answered with one frame of every record from that date up to the clock: header,
- * records, CRC (high, low), with 0D, 1B and 8D escaped, ended by a raw 0D.
+ * records, CRC (high, low), with 0D, 1B and 8D escaped, ended by a raw 0D. Mode "partial" cuts
+ * every other archive reply off halfway, as a line that drops out would.
  */
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,7 @@ namespace StandInDevices
     {
         const int CommercialHour = 10, HourRecord = 29, DayRecord = 59;
         static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
+        int archiveReplies;
 
         static string Line(string name, params string[] fields)
         {
@@ -59,7 +61,10 @@ namespace StandInDevices
                 else if (request.StartsWith("/?000R2", StringComparison.Ordinal))
                     Send(Settings(now) + Counters(now));
                 else if (request.StartsWith("/?000H2", StringComparison.Ordinal) || request.StartsWith("/?000D2", StringComparison.Ordinal))
-                    Send(Archive(request[5] == 'H', new DateTime(2000 + FromBcd(request[12]), FromBcd(request[13]), FromBcd(request[14]), FromBcd(request[15]), 0, 0)));
+                {
+                    List<byte> frame = Archive(request[5] == 'H', new DateTime(2000 + FromBcd(request[12]), FromBcd(request[13]), FromBcd(request[14]), FromBcd(request[15]), 0, 0));
+                    Send(Mode == "partial" && archiveReplies++ % 2 == 0 ? frame.Take(frame.Count / 2) : frame);
+                }
             }
         }
 
