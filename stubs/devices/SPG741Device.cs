@@ -15,7 +15,7 @@ namespace StandInDevices
     {
         readonly int PressureUnit = Mode == "kgf" ? 3 : 0;
         /// <summary>Pressure units in a bar: kPa, or kgf/m2.</summary>
-        readonly double PerBar = Mode == "kgf" ? 1 / 0.0000980665 : 100;
+        double PerBar { get { return PressureUnit == 3 ? 1 / 0.0000980665 : 100; } }
 
         static List<byte> Reply(int command, IEnumerable<byte> data)
         {
