@@ -6,7 +6,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 gcc -shared -fPIC -O2 -o stubs/serial/libserialpty.so stubs/serial/serialpty.c -ldl
-dotnet build -nologo -v q 003_LocalDisp/LocalDisp.csproj
+dotnet build -nologo -v q LocalDisp/LocalDisp.csproj
 dotnet build -nologo -v q stubs/devices/StandInDevice.csproj
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 n=0
@@ -17,7 +17,7 @@ for type in Corus SevcD EK260 mElcor2 PRIZ SPG741; do
 done
 export LD_PRELOAD=$PWD/stubs/serial/libserialpty.so
 if [ -n "${DISPLAY:-}" ]; then
-  mono 003_LocalDisp/bin/Debug/net48/LocalDisp.exe
+  mono LocalDisp/bin/Debug/net48/LocalDisp.exe
 else
-  xvfb-run -a mono 003_LocalDisp/bin/Debug/net48/LocalDisp.exe
+  xvfb-run -a mono LocalDisp/bin/Debug/net48/LocalDisp.exe
 fi
