@@ -311,9 +311,9 @@ namespace Velvarex
                 }
                 // Only whether a first row exists matters; extra duplicates do not change the
                 // result.
-                int result = reader.Read() ? 1 : 0;
+                bool result = reader.Read();
                 reader.Close();
-                return (result == 1) ? (true) : (false);
+                return result;
             }
         }
         public bool DeleteFromDatabaseById()

@@ -513,7 +513,6 @@ namespace Velvarex
         SystemStatus = "Ошибка чтения суточного архива";
         return null;
       }
-      List<MainData> Result = new List<MainData>();
       List<byte> Command = new List<byte> { 0x01, 0xBE, 0x0D, 0x12, 0xF9, 0xFF, 0xFF, 0xFF };
       Command.AddRange(ConvertDate(DateTo));
       Command.AddRange(ConvertDate(DateFrom));
@@ -530,7 +529,6 @@ namespace Velvarex
         int BlockSize = 0;
         if(ReadFrame(ref InBufferList))
         {
-          BlockSize = 0;
           List<byte> InBufferList1 = new List<byte>(InBufferList);
           if(ArchiveSizeFlag)
           {
@@ -586,7 +584,6 @@ namespace Velvarex
         SystemStatus = "Ошибка чтения часового архива";
         return null;
       }
-      List<MainData> Result = new List<MainData>();
       List<byte> Command = new List<byte> { 0x01, 0xBE, 0x0D, 0x11, 0xF9, 0xFF, 0xFF, 0xFF };
       Command.AddRange(ConvertDate(DateTo));
       Command.AddRange(ConvertDate(DateFrom));
@@ -603,7 +600,6 @@ namespace Velvarex
         int BlockSize = 0;
         if(ReadFrame(ref InBufferList))
         {
-          BlockSize = 0;
           List<byte> InBufferList1 = new List<byte>(InBufferList);
           if(ArchiveSizeFlag)
           {
@@ -655,11 +651,9 @@ namespace Velvarex
       ushort Resault = 0x0000;
       ushort Temp;
       ushort Temp1;
-      ushort WordByte;
 
       foreach(byte Item in InArray)
       {
-        WordByte = 0x00;
         Temp  = (ushort)(Resault / 0x100);
         Temp ^= Item;
         Temp *= 0x100;

@@ -549,9 +549,8 @@ namespace Velvarex
             if (Lines.Count < 2) return ChasList;
             Lines = Lines.OrderBy(p => p.Date).ToList();
             IntervalData PredLine = default(IntervalData);
-            foreach (IntervalData line in Lines)
+            foreach (IntervalData L in Lines)
             {
-                IntervalData L = line;
                 if (L.Status.Contains("8104"))//Изменение показаний часов
                 {
                     PredLine = L;
@@ -559,14 +558,9 @@ namespace Velvarex
                 }
             }
             if (PredLine.Status == null || !PredLine.Status.Contains("8104")) return ChasList;
-            DateTime StartTime = PredLine.Date;
-            DateTime LastTime = Lines.Max(p => p.Date);
-            List<IntervalData> CalcLines = new List<IntervalData>();
             long Avariya=0;
-            foreach (IntervalData line2 in Lines)
+            foreach (IntervalData L in Lines)
             {
-                IntervalData L = line2;
-                CalcLines.Add(L);
                 Avariya = Avariya | L.Avariya;
                 if (L.Status.Contains("8104"))
                 {
@@ -585,7 +579,6 @@ namespace Velvarex
                         Data.Vp = L.Vp_narast - PredLine.Vp_narast;
                         ChasList.Add(Data);
                         Avariya = 0;
-                        CalcLines.Clear();
                         PredLine = L;
                     }
                 }

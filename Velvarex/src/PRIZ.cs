@@ -325,20 +325,20 @@ namespace Velvarex
                     DM.Vp = Convert.ToInt32(OneChas[8]) * 256 + Convert.ToInt32(OneChas[9]);
 
                     if ((OneChas[10] & 0x01) != 0)
-                        DM.Avariya |= ((Int64)(1 << 2));
+                        DM.Avariya |= 1 << 2;
                     if ((OneChas[10] & 0x02) != 0)
-                        DM.Avariya |= ((Int64)(1 << 3));
+                        DM.Avariya |= 1 << 3;
                     if ((OneChas[10] & 0x04) != 0)
-                        DM.Avariya |= ((Int64)(1 << 0));
+                        DM.Avariya |= 1 << 0;
                     if ((OneChas[10] & 0x18) != 0)
-                        DM.Avariya |= ((Int64)(1 << 0));
+                        DM.Avariya |= 1 << 0;
                     if ((OneChas[10] & 0x80) != 0)
-                        DM.Avariya |= ((Int64)(1 << 2));
+                        DM.Avariya |= 1 << 2;
 
                     if ((OneChas[11] & 0x03) != 0)
-                        DM.Avariya |= ((Int64)(1 << 2));
+                        DM.Avariya |= 1 << 2;
                     if ((OneChas[11] & 0x0C) != 0)
-                        DM.Avariya |= ((Int64)(1 << 3));
+                        DM.Avariya |= 1 << 3;
 
                     DM.Available = 1;
 
@@ -396,11 +396,11 @@ namespace Velvarex
                     DM.Vc = (OneChas[6] * 10000) + (OneChas[7] * 256 + OneChas[8]);
                     DM.Vp = OneChas[9] * 256 + OneChas[10];
                     if (OneChas[11] != 0)
-                        DM.Avariya |= ((Int64)(1 << 0));
+                        DM.Avariya |= 1 << 0;
                     if (OneChas[12] != 0)
-                        DM.Avariya |= ((Int64)(1 << 2));
+                        DM.Avariya |= 1 << 2;
                     if (OneChas[13] != 0)
-                        DM.Avariya |= ((Int64)(1 << 2));
+                        DM.Avariya |= 1 << 2;
 
                     DM.Available = 1;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
@@ -769,8 +768,7 @@ namespace Velvarex
             value[2] = Pos2;
 
             //Перехода из байтов в число.
-            double Return = BitConverter.ToSingle(value.ToArray(), 0);
-            return Return;
+            return BitConverter.ToSingle(value.ToArray(), 0);
         }
 
         /// <summary>

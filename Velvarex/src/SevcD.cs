@@ -99,8 +99,7 @@ namespace Velvarex
 				}
 			}
 			Thread.Sleep(1000);
-			string mystring;
-			try { mystring = Port.ReadExisting(); }
+			try { Port.ReadExisting(); }
 			catch
 			{
 				Port.Close();
@@ -586,7 +585,7 @@ namespace Velvarex
 				CRCLauf = (ushort)(CRC16 / 256);
 				CRCLauf = (ushort)(CRCLauf ^ QueryByte);
 				CRCLauf = (ushort)(CRCLauf * 256);
-				temp = (ushort)(CRC16);
+				temp = CRC16;
 				temp = (ushort)(temp & 0xFF);
 				CRC16 = (ushort)(CRCLauf | temp);
 
