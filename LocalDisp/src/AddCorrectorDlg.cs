@@ -55,7 +55,7 @@ namespace LocalDisp
         /// <summary>
         /// Backing field for ResultCorrector. It stays null until OK is pressed with a type chosen.
         /// </summary>
-        private Corrector c;
+        private Corrector resultCorrector;
 
         private IContainer components = null;
 
@@ -63,11 +63,11 @@ namespace LocalDisp
         {
             get
             {
-                return c;
+                return resultCorrector;
             }
             set
             {
-                c = value;
+                resultCorrector = value;
             }
         }
 
@@ -483,13 +483,13 @@ namespace LocalDisp
             {
                 CorrectorTypeComboBox.Items.Add(value.ToString());
             }
-            foreach (object value2 in Enum.GetValues(typeof(Parity)))
+            foreach (object value in Enum.GetValues(typeof(Parity)))
             {
-                ComParityComboBox.Items.Add(value2.ToString());
+                ComParityComboBox.Items.Add(value.ToString());
             }
-            foreach (object value3 in Enum.GetValues(typeof(StopBits)))
+            foreach (object value in Enum.GetValues(typeof(StopBits)))
             {
-                ComStopBitsComboBox.Items.Add(value3.ToString());
+                ComStopBitsComboBox.Items.Add(value.ToString());
             }
             // Lists the ports present on this machine at the moment the dialog opens.
             ComNameComboBox.Items.AddRange(SerialPort.GetPortNames());

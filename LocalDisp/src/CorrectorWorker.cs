@@ -149,7 +149,7 @@ namespace LocalDisp
             catch
             {
                 Status = "Ошибка инициализации ком-порта. Проверьте настройки.";
-                System.Threading.Thread.Sleep(3000);
+                Thread.Sleep(3000);
                 return false;
             }
 
@@ -499,7 +499,7 @@ namespace LocalDisp
             switch (CurrentCorrector.Type)
             {
                 case CorrectorType.EK260:
-                    CorrectorSutData = Velvarex.EK260.ConvertChasToSut(CorrectorChasData);
+                    CorrectorSutData = EK260.ConvertChasToSut(CorrectorChasData);
 
                     break;
 

@@ -9,8 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
-using PerpetuumSoft.Reporting;
 
 namespace LocalDisp
 {
